@@ -1,15 +1,23 @@
+using Elysium.EsciRemoteWindowsService;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
 
 namespace Elysium.TransServer.Service
 {
-    static class PidProcessMonitor
+    public class PidProcessMonitor
     {
+        private readonly EventLogger logger;
+
+        public PidProcessMonitor( EventLogger logger )
+        {
+            this.logger = logger;
+        }
+
         /// <summary>
         /// Never throws: every failure is logged instead.
         /// </summary>
-        public static void KillSafelyWithEventLogging( int pid )
+        public void KillSafelyWithEventLogging( int pid )
         {
             try
             {
@@ -18,15 +26,15 @@ namespace Elysium.TransServer.Service
             }
             catch ( Win32Exception e )
             {
-                TransServerEventLogger.Warn( $"failed to kill process: { e.Message }" );
+                logger.Warn( $"failed to kill process: { e.Message }" );
             }
             catch ( InvalidOperationException e )
             {
-                TransServerEventLogger.Warn( $"failed to kill process: { e.Message }" );
+                logger.Warn( $"failed to kill process: { e.Message }" );
             }
             catch ( Exception e )
             {
-                TransServerEventLogger.Error( $"failed to kill process: { e.Message }" );
+                logger.Error( $"failed to kill process: { e.Message }" );
             }
         }
     }

@@ -31,3 +31,43 @@ public struct ServiceStatus
     public int dwCheckPoint;
     public int dwWaitHint;
 };
+
+namespace Elysium.EsciRemoteWindowsService
+{
+    /// <summary>
+    /// Tells the Service Control Manager that the service is start or stop pending. The timeout is
+    /// given in seconds and reported as the wait hint in milliseconds.
+    /// </summary>
+    public class Status
+    {
+        [DllImport ( "advapi32.dll", SetLastError = true )]
+        private static extern bool SetServiceStatus ( System.IntPtr handle, ref ServiceStatus serviceStatus );
+
+        private readonly System.IntPtr serviceHandle;
+
+        public Status ( System.IntPtr serviceHandle )
+        {
+            this.serviceHandle = serviceHandle;
+        }
+
+        public void Starting ( int timeoutSec )
+        {
+            Report ( ServiceState.SERVICE_START_PENDING, timeoutSec );
+        }
+
+        public void Stopping ( int timeoutSec )
+        {
+            Report ( ServiceState.SERVICE_STOP_PENDING, timeoutSec );
+        }
+
+        private void Report ( ServiceState state, int timeoutSec )
+        {
+            ServiceStatus serviceStatus = new ServiceStatus
+            {
+                dwCurrentState = state,
+                dwWaitHint = timeoutSec * 1000
+            };
+            SetServiceStatus ( serviceHandle, ref serviceStatus );
+        }
+    }
+}
