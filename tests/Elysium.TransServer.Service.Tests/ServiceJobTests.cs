@@ -68,9 +68,22 @@ namespace Elysium.TransServer.Service.Tests
             return int.Parse(File.ReadAllText(InRoot("service.lock")));
         }
 
+        /// <summary>A file of /proc/pid, empty once the process is gone.</summary>
+        private static string ReadProc(int pid, string file)
+        {
+            try
+            {
+                return File.ReadAllText($"/proc/{pid}/{file}");
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
+
         private static bool Alive(int pid)
         {
-            return File.Exists($"/proc/{pid}/cmdline") && File.ReadAllText($"/proc/{pid}/cmdline") != "";
+            return ReadProc(pid, "cmdline") != "";
         }
 
         /// <summary>
@@ -78,8 +91,8 @@ namespace Elysium.TransServer.Service.Tests
         /// </summary>
         private static bool Running(int pid)
         {
-            var caught = File.ReadAllLines($"/proc/{pid}/status").First(line => line.StartsWith("SigCgt:"));
-            return (Convert.ToUInt64(caught.Substring(7).Trim(), 16) & (1UL << 14)) != 0;
+            var caught = ReadProc(pid, "status").Split('\n').FirstOrDefault(line => line.StartsWith("SigCgt:"));
+            return caught != null && (Convert.ToUInt64(caught.Substring(7).Trim(), 16) & (1UL << 14)) != 0;
         }
 
         private static bool Until(Func<bool> condition)
