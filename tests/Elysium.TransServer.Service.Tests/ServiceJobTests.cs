@@ -122,11 +122,17 @@ namespace Elysium.TransServer.Service.Tests
             Assert.True(Until(() => !Alive(pid)));
         }
 
-        private string Listing()
+        /// <summary>The stand-in tool of ROOT/bin, refreshed: its Result is the listing.</summary>
+        private EnvironmentVariableTool Tool()
         {
             var tool = new EnvironmentVariableTool(InRoot("bin"));
             tool.Refresh();
-            return tool.Result;
+            return tool;
+        }
+
+        private string Listing()
+        {
+            return Tool().Result;
         }
 
         private bool AllUp()
@@ -161,9 +167,7 @@ namespace Elysium.TransServer.Service.Tests
             {
                 Process.GetProcessById(ServicePid()).Kill();
             }
-            var tool = new EnvironmentVariableTool(InRoot("bin"));
-            tool.Refresh();
-            new EnvironmentVariableProcessMonitor(tool, 0, 0, pidMonitor).KillAllProcesses();
+            new EnvironmentVariableProcessMonitor(Tool(), 0, 0, pidMonitor).KillAllProcesses();
             Directory.Delete(root, true);
         }
 
