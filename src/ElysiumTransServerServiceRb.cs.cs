@@ -41,7 +41,8 @@ namespace Elysium.TransServer.Service
                 searcher.Query.QueryString =
                     $"SELECT * FROM Win32_Process WHERE ProcessId = {p.Id}";
 
-                foreach (var process in searcher.Get())
+                var results = searcher.Get();
+                foreach (var process in results)
                 {
                     var cmd = ((ManagementObject)process)["CommandLine"]?.ToString();
                     if (cmd != null)
@@ -56,8 +57,12 @@ namespace Elysium.TransServer.Service
                             processIds[processIds.Length - 1] = p.Id;
                         }
                     }
+                    process.Dispose();
                 }
+                results.Dispose();
+                p.Dispose();
             }
+            searcher.Dispose();
 
             return processIds;
         }

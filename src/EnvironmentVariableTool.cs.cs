@@ -41,6 +41,7 @@ namespace Elysium.TransServer.Service
             // ReadToEnd blocks until the tool closes its output, so Refresh returns only with the
             // complete listing. Result is replaced on every call.
             Result = process.StandardOutput.ReadToEnd();
+            process.Dispose();
         }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the part of System.Management (WMI) that the service calls, which Mono does not
 // implement. It answers "SELECT * FROM Win32_Process WHERE ProcessId = N" from /proc: one object
 // while process N lives, whose "CommandLine" is /proc/N/cmdline with its NUL separators as spaces.
+// It holds no handles, so Dispose has nothing to release; the searcher is a Component, as callers
+// compiled against the real library call Component.Dispose on it.
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -8,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : ComponentModel.Component
     {
         public ObjectQuery Query { get; } = new ObjectQuery();
 
@@ -46,7 +48,7 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementBaseObject> objects;
 
@@ -58,6 +60,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(objects);
+        }
+
+        public void Dispose()
+        {
         }
 
         public class ManagementObjectEnumerator : IDisposable
@@ -86,7 +92,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly string commandLine;
 
@@ -105,6 +111,10 @@ namespace System.Management
                 }
                 return commandLine;
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
