@@ -28,8 +28,7 @@ namespace Elysium.TransServer.Service
                 // Only the exact string "1" enables forcible start. Unset or any other value gives
                 // false. This property is not cached, so it is re-read on every access.
                 var envStartForcibly = Environment.GetEnvironmentVariable("ELY_ATS_START_FORCIBLY");
-                var boolStartForcibly = (envStartForcibly == "1");
-                return boolStartForcibly;
+                return envStartForcibly == "1";
             }
         }
 

@@ -44,7 +44,7 @@ namespace Elysium.TransServer.Service
                 var results = searcher.Get();
                 foreach (var process in results)
                 {
-                    var cmd = ((ManagementObject)process)["CommandLine"]?.ToString();
+                    var cmd = process["CommandLine"]?.ToString();
                     if (cmd != null)
                     {
                         // The pattern is a regular expression, so the dot matches any character,
@@ -69,14 +69,7 @@ namespace Elysium.TransServer.Service
 
         public bool Exists()
         {
-            var processIds = GetProcessIds();
-
-            var exists = false;
-            if (processIds.Length != 0)
-            {
-                exists = true;
-            }
-            return exists;
+            return GetProcessIds().Length != 0;
         }
     }
 }

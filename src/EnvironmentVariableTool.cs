@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using IniParser;
 
 namespace Elysium.TransServer.Service
 {

@@ -122,8 +122,7 @@ namespace Elysium.TransServer.Service
             var processMonitor = InitProcessMonitor(k2serverIni);
 
             // When ELY_ATS_START_FORCIBLY is "1", the check for leftover processes is skipped.
-            bool startForcibly = Config.StartForcibly;
-            if (!startForcibly)
+            if (!Config.StartForcibly)
             {
                 // Waits up to TimeoutForRemaining seconds, checking every 5 seconds, until the
                 // tool lists nothing and no service script ruby process remains.
